@@ -613,8 +613,8 @@ internal static class Program {
             // In silent mode this temp log is the only record of the failure; an error while
             // writing it is ignored so the exit code 1 still comes back.
             try {
-                string log2 = Path.Combine(Path.GetTempPath(), AppInfo.Name + "Setup.log");
-                File.WriteAllText(log2, sb + "エラー: " + ex.Message + Environment.NewLine, Encoding.UTF8);
+                string logPath = Path.Combine(Path.GetTempPath(), AppInfo.Name + "Setup.log");
+                File.WriteAllText(logPath, sb + "エラー: " + ex.Message + Environment.NewLine, Encoding.UTF8);
             } catch { }
             return 1;
         }
