@@ -302,13 +302,13 @@ internal static class Installer {
     static void DeleteLater(string dir) {
         // The directory reaches cmd only through an environment variable expanded inside quotes,
         // so characters such as & or % in the path are never parsed as part of the command line.
-        string escaped = "\"%FILESHIFTER_DELETE_DIR%\"";
+        string quotedDir = "\"%FILESHIFTER_DELETE_DIR%\"";
         // Up to 10 tries, each waiting about 2 seconds via ping, so deletion keeps retrying for
         // roughly 20 seconds while this process exits and releases its exe; the loop stops at the
         // first try that leaves the folder gone.
         string cmd = "/c for /l %i in (1,1,10) do (ping 127.0.0.1 -n 3 >nul"
-                   + " & rmdir /s /q " + escaped + " 2>nul"
-                   + " & if not exist " + escaped + " exit /b 0)";
+                   + " & rmdir /s /q " + quotedDir + " 2>nul"
+                   + " & if not exist " + quotedDir + " exit /b 0)";
         ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", cmd);
         psi.CreateNoWindow = true;
         psi.UseShellExecute = false;
