@@ -246,8 +246,8 @@ internal static class Installer {
         }
         string legacy = Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData), "FileShifter");
-        // This is the default install location; it is removed quietly even when the recorded
-        // location was elsewhere, and a failure is ignored.
+        // This older install location (not Info.DefaultDir) is removed quietly even when the
+        // recorded location was elsewhere, and a failure is ignored.
         if (Directory.Exists(legacy)) {
             try { Directory.Delete(legacy, true); } catch { }
         }
