@@ -329,9 +329,9 @@ internal static class Installer {
         psi.RedirectStandardError = true;
         psi.WorkingDirectory = Path.GetTempPath();
         using (Process p = Process.Start(psi)) {
-            // Standard error is read to the end before waiting, so a script that writes a lot to
-            // stderr cannot block on a full pipe while this side waits for exit.
-            string err = p.StandardError.ReadToEnd();
+            // Standard error is read to the end in the background while waiting, so a script that
+            // writes a lot to stderr cannot block on a full pipe, and a hung one still times out.
+            System.Threading.Tasks.Task<string> err = p.StandardError.ReadToEndAsync();
             // After 60 seconds the script is killed and treated as a failure; Install lets that
             // exception stop the install, while Uninstall falls back to deleting the menu keys
             // directly.
@@ -341,7 +341,7 @@ internal static class Installer {
             }
             if (p.ExitCode != 0) {
                 throw new Exception("FileShifter.ps1 " + args + " が失敗しました (終了コード "
-                    + p.ExitCode + ")\n" + err.Trim());
+                    + p.ExitCode + ")\n" + err.Result.Trim());
             }
         }
     }

@@ -128,6 +128,19 @@ public class SetupTests : IDisposable {
         File.WriteAllText(file, "");
         Assert.Equal(1, Setup("/S", "/D=" + Path.Combine(file, "app")));
         Assert.StartsWith("エラー: ", File.ReadAllLines(Path.Combine(root, "tmp/FileShifterSetup.log")).Last());
+
+        // A script that outlasts the 60-second limit is killed and fails the install.
+        string bin = Path.Combine(root, "bin"), path = Environment.GetEnvironmentVariable("PATH");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "powershell.exe"), "#!/bin/sh\nexec sleep 90\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(bin, "powershell.exe") + "\"").WaitForExit();
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try {
+            Assert.Equal(1, Setup("/S", "/D=" + Path.Combine(root, "app")));
+        } finally {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Contains("時間内に終わりませんでした", File.ReadAllLines(Path.Combine(root, "tmp/FileShifterSetup.log")).Last());
     }
 
     [Fact]
